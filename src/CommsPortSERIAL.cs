@@ -11,7 +11,7 @@ namespace Bratetor.Comms
     /// Serial implementation at 115200 8N1; receives on the SerialPort event thread and pings the
     /// controller once a second when the connection timer is enabled.
     /// </summary>
-    class CommsPortSerial : CommunicationsPort
+    public class CommsPortSerial : CommunicationsPort
     {
         #region Constructor/Destructor
         public CommsPortSerial(string PortName)

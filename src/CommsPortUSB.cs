@@ -7,7 +7,7 @@ namespace Bratetor.Comms
     /// <summary>
      /// Implements CommunicationsPort for USB devices handling all necessary setup, polling and transfer.
      /// </summary>
-    class CommsPortUSB : CommunicationsPort
+    public class CommsPortUSB : CommunicationsPort
     {
         /* Class members */
         protected const short BratetorUSBVendorID = 0x14C8;

@@ -118,6 +118,22 @@ namespace Bratetor.Comms
   }
 
   /// <summary>
+  /// First byte of a bootloader reply; 0xAA is a further valid reply outside this list.
+  /// </summary>
+  public enum ResponseCode : byte
+  {
+    COMMAND_OK = 0x01,
+    COMMAND_ERROR = 0x02,
+    COMMAND_WRITING_IN_PROGRESS = 0x03,
+    COMMAND_ERROR_WRITING = 0x04,
+    COMMAND_READING_IN_PROGRESS = 0x05,
+    COMMAND_ERROR_READING = 0x06,
+    COMMAND_SPLASH_SCREEN_SIZE = 0x07,
+    CONVERT_OK = 0x08,
+    CONVERT_ERROR = 0x09,
+  }
+
+  /// <summary>
   /// Values are positional and only the first is explicit, so inserting or reordering a member
   /// renumbers every later ID; append new IDs before the count sentinel instead.
   /// </summary>

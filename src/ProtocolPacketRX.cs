@@ -13,7 +13,7 @@ namespace Bratetor.Comms
         protected ushort ui16MessageBufferReadIndex = 0;
 
         public bool CRCPassed = false;
-        public ProtocolPacketTX.PacketType Type;
+        public PacketType Type;
         protected const int SIZE_MESSAGE_BUFFER = 512;
         protected byte[] MessageDataBuffer = new byte[SIZE_MESSAGE_BUFFER];
 
