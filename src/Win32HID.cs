@@ -49,9 +49,9 @@ namespace Bratetor.Comms
 
         /// <summary>
         /// DEV_BROADCAST_DEVICEINTERFACE as a window receives it, with room for a name of up to
-        /// 255 UTF-16 characters.
+        /// 255 characters, of the width CharSet.Auto gives.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
         internal class DEV_BROADCAST_DEVICEINTERFACE_1
         {
             public int dbcc_size;

@@ -850,11 +850,11 @@ namespace Bratetor.Comms
             {
             }
 
-            // After the loop MemberIndex is one past the failing index; for example, 3 interfaces
-            // at indices 0..2 fail at 3 and leave MemberIndex = 4.
-            DevicePaths = new string[MemberIndex];
+            // After the loop MemberIndex is one past the failing index, so the interfaces found
+            // number one less: 3 interfaces at indices 0..2 fail at 3 and leave MemberIndex = 4.
+            DevicePaths = new string[MemberIndex - 1];
 
-            for (int iLoop = 0; iLoop < MemberIndex; iLoop++)
+            for (int iLoop = 0; iLoop < DevicePaths.Length; iLoop++)
             {
                 DevicePaths[iLoop] = GetDevicePath(iLoop);
             }
