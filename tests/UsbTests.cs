@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -29,6 +28,16 @@ namespace Bratetor.Comms.Tests
             public Win32HIDDevice Bootloader => USBInterfaceBootloader;
             public bool WaitingForDevice => WaitingForBootloader || WaitingForApplication;
             public Thread Comms => commsThread;
+        }
+
+        /// <summary>
+        /// Mono's Windows Forms measures fonts, unsafely across threads, in each Form's
+        /// constructor, and every Win32HIDDevice makes its notifier form on a thread of its own;
+        /// one form made here first sets up the fonts before those threads race.
+        /// </summary>
+        static UsbTests()
+        {
+            new Form().Dispose();
         }
 
         static void StartController(string mode)
@@ -60,9 +69,13 @@ namespace Bratetor.Comms.Tests
             Assert.True(condition());
         }
 
-        static async Task<bool> Finished(Task<bool> modeChange)
+        /// <summary>Runs a mode change on a thread of its own; the result waits for it.</summary>
+        static Func<bool> ChangeMode(UsbPort port, CommsPortMode mode)
         {
-            return await Task.WhenAny(modeChange, Task.Delay(10000)) == modeChange && await modeChange;
+            bool changed = false;
+            Thread thread = new Thread(() => changed = port.SetCurrentMode(mode)) { IsBackground = true };
+            thread.Start();
+            return () => thread.Join(10000) && changed;
         }
 
         [Fact]
@@ -177,7 +190,7 @@ namespace Bratetor.Comms.Tests
         }
 
         [Fact]
-        public async Task SwitchesToTheBootloaderAndBack()
+        public void SwitchesToTheBootloaderAndBack()
         {
             StartController("application");
             const string bootloaderKey = @"SYSTEM\CurrentControlSet\Enum\USB\Vid_14c8&Pid_000a";
@@ -186,18 +199,18 @@ namespace Bratetor.Comms.Tests
             {
                 Assert.Equal(CommsPortMode.Application, port.Connect());
 
-                Task<bool> toBootloader = Task.Run(() => port.SetCurrentMode(CommsPortMode.Bootloader));
+                Func<bool> toBootloader = ChangeMode(port, CommsPortMode.Bootloader);
                 // Windows' part: the re-enumerated bootloader arrives, and its registry key appears.
                 WaitUntil(() => port.WaitingForDevice && port.Bootloader.GetNumOfDevices() == 1);
                 Registry.LocalMachine.CreateSubKey(bootloaderKey).Close();
                 DeliverDeviceChange(port.Bootloader, DBT_DEVICEARRIVAL, BootloaderPath);
-                Assert.True(await Finished(toBootloader));
+                Assert.True(toBootloader());
                 Assert.Equal(CommsPortMode.Bootloader, port.CurrentMode);
 
-                Task<bool> toApplication = Task.Run(() => port.SetCurrentMode(CommsPortMode.Application));
+                Func<bool> toApplication = ChangeMode(port, CommsPortMode.Application);
                 WaitUntil(() => port.WaitingForDevice && port.Protocol.GetNumOfDevices() == 1);
                 DeliverDeviceChange(port.Protocol, DBT_DEVICEARRIVAL, ProtocolPath);
-                Assert.True(await Finished(toApplication));
+                Assert.True(toApplication());
                 Assert.Equal(CommsPortMode.Application, port.CurrentMode);
             }
             finally
