@@ -352,14 +352,15 @@ namespace Bratetor.Comms
                                             if (RxPacket.Command != MsgRpt.NotAcknowledge)
                                                 ResponseOK = true;
 
-                                            // Wakes the sender blocked in SendProtocolPacket; if
-                                            // nobody holds the semaphore the process exits with
-                                            // code -2.
+                                            // Wakes the sender blocked in SendProtocolPacket; when
+                                            // nobody holds the semaphore (a reply to
+                                            // SendProtocolPacketWithoutWaiting, or one after the
+                                            // timeout) the release is ignored.
                                             try
                                             {
                                                 TransmitLock.Release();
                                             }
-                                            catch (Exception) { Environment.Exit(-2); }
+                                            catch (SemaphoreFullException) { }
                                             break;
                                         }
                                 }

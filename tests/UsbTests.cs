@@ -104,6 +104,13 @@ namespace Bratetor.Comms.Tests
             Assert.Equal(PacketType.SlaveResponse, reply.Type);
             Assert.True(reply.CRCPassed);
             Assert.Equal(new byte[] { 0xA5, 0x5A }, new[] { reply.GetByte(), reply.GetByte() });
+            ProtocolPacketTX ping = new ProtocolPacketTX(MsgCmd.PING);
+            ping.FinalizePacket();
+            Assert.True(port.SendProtocolPacketWithoutWaiting(ping));
+            Assert.True(replies.TryTake(out reply, 5000));
+            Assert.Equal(MsgRpt.Acknowledge, reply.Command);
+            Assert.Equal((byte)MsgCmd.PING, reply.GetByte());
+
             Assert.True(xy.TryTake(out byte[] xyReport, 5000));
             Assert.Equal(new byte[] { 0x10, 0x20, 0x30, 0 }, new ArraySegment<byte>(xyReport, 0, 4));
             Assert.True(raw.TryTake(out byte[] rawReport, 5000));
