@@ -1,6 +1,5 @@
 /* Stand-in for the touch controller's side of the protocol (not the real firmware): answers
    application-mode request frames and bootloader writes. */
-#include <stdio.h>
 #include <string.h>
 #include "controller.h"
 
@@ -70,13 +69,4 @@ int controller_answer(int mode, const unsigned char *req, int len, unsigned char
     if (command == START_BOOTLOADER)
         *next = MODE_BOOTLOADER;
     return frame(reply, ACKNOWLEDGE, &command, 1);
-}
-
-void controller_print(const char *label, const unsigned char *data, int len)
-{
-    printf("%s", label);
-    for (int i = 0; i < len; i++)
-        printf(" %02x", data[i]);
-    printf("\n");
-    fflush(stdout);
 }

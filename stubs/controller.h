@@ -11,7 +11,4 @@ enum controller_mode { MODE_APPLICATION, MODE_BOOTLOADER };
    when the request is not a frame. *next is the mode the controller is in once the reply is read. */
 int controller_answer(int mode, const unsigned char *req, int len, unsigned char *reply, int *next);
 
-/* Prints label and the bytes in hex on one line of standard output. */
-void controller_print(const char *label, const unsigned char *data, int len);
-
 #endif

@@ -182,7 +182,14 @@ int HidP_GetCaps(const struct collection *c, HIDP_CAPS *caps)
     return HIDP_STATUS_SUCCESS;
 }
 
-int HidD_SetNumInputBuffers(int h, int count) { (void)count; return get_handle(h, DEVICE) != NULL; }
+int HidD_SetNumInputBuffers(int h, int count)
+{
+    (void)count;
+    pthread_mutex_lock(&lock);
+    int ok = device(h) != NULL;
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
 
 int HidD_GetSerialNumberString(int h, char *buffer, int length)
 {
@@ -372,7 +379,13 @@ int WaitForSingleObject(int h, int milliseconds)
     return WAIT_TIMEOUT;
 }
 
-int CancelIo(int h) { return get_handle(h, DEVICE) != NULL; }
+int CancelIo(int h)
+{
+    pthread_mutex_lock(&lock);
+    int ok = get_handle(h, DEVICE) != NULL;
+    pthread_mutex_unlock(&lock);
+    return ok;
+}
 
 /* ---- user32.dll ---- */
 

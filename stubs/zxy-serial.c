@@ -14,14 +14,24 @@
 
 static int mode;
 
+/* Prints label and the bytes in hex on one line. */
+static void print_bytes(const char *label, const unsigned char *data, int len)
+{
+    printf("%s", label);
+    for (int i = 0; i < len; i++)
+        printf(" %02x", data[i]);
+    printf("\n");
+    fflush(stdout);
+}
+
 static void answer(int master, const unsigned char *request, int length)
 {
     unsigned char reply[64];
     int next;
     int n = controller_answer(mode, request, length, reply, &next);
-    controller_print(mode == MODE_BOOTLOADER ? "bootloader write:" : "frame:", request, length);
+    print_bytes(mode == MODE_BOOTLOADER ? "bootloader write:" : "frame:", request, length);
     if (n > 0 && write(master, reply, n) == n)
-        controller_print("answered:", reply, n);
+        print_bytes("answered:", reply, n);
     if (next != mode) {
         mode = next;
         printf("mode %s\n", mode == MODE_BOOTLOADER ? "bootloader" : "application");
@@ -70,7 +80,7 @@ int main(int argc, char **argv)
                 break;
             }
             if (have == 0 && chunk[i] != 2) {
-                controller_print("ignored:", &chunk[i], 1);
+                print_bytes("ignored:", &chunk[i], 1);
                 continue;
             }
             frame[have++] = chunk[i];

@@ -187,12 +187,16 @@ namespace Bratetor.Comms.Tests
             Assert.Equal(1, removed);
 
             UsbPort port = new UsbPort(5);
-            int detached = 0;
+            int detached = 0, reattached = 0;
             port.PortDetached += (s, e) => detached++;
+            port.PortAttached += (s, e) => reattached++;
             Assert.Equal(CommsPortMode.Application, port.Connect());
             DeliverDeviceChange(port.Protocol, DBT_DEVICEREMOVECOMPLETE, ProtocolPath);
             Assert.Equal(CommsPortMode.Disconnected, port.CurrentMode);
             Assert.Equal(1, detached);
+            DeliverDeviceChange(port.Protocol, DBT_DEVICEARRIVAL, ProtocolPath);
+            Assert.Equal(CommsPortMode.Application, port.CurrentMode);
+            Assert.Equal(1, reattached);
             port.Dispose();
         }
 
