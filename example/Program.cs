@@ -71,8 +71,8 @@ namespace Bratetor.Comms.Example
 
             port.Disconnect();
             port.Dispose();
-            // The USB port's notifier windows run on foreground threads, which would keep the
-            // process alive.
+            // Returning from Main, Mono aborts the USB port's notifier threads and prints the abort
+            // of any still making its window; Environment.Exit ends the process without that.
             Environment.Exit(0);
             return 0;
         }

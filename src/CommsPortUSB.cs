@@ -113,11 +113,13 @@ namespace Bratetor.Comms
                         BootloaderReset.WaitOne();
 
                         // wait for the device to be seen on the system (we identify if it has attached by checking the PID/VID exist in the registry.
-                        while (Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\Vid_14c8&Pid_000a") == null &&
-                               Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\Vid_14c8&Pid_000b") == null)
+                        RegistryKey BootloaderKey;
+                        while ((BootloaderKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\Vid_14c8&Pid_000a") ??
+                               Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\USB\Vid_14c8&Pid_000b")) == null)
                         {
                             Thread.Sleep(500);
                         }
+                        BootloaderKey.Close();
                     }
 
                     // Connect to the bootloader device so we can read and write the appropriate reports.
@@ -365,6 +367,8 @@ namespace Bratetor.Comms
             // Only the final disconnect result is kept, so success reflects the raw interface when
             // it exists.
             bool success = USBInterfaceProtocol.DisconnectDevice();
+            if (USBInterfaceXY != null)
+                 success = USBInterfaceXY.DisconnectDevice();
             if (USBInterfaceRaw != null)
                  success = USBInterfaceRaw.DisconnectDevice();
 

@@ -119,8 +119,8 @@ namespace Bratetor.Comms
         {
             if (DeviceConnected)
             {
-                // The OVERLAPPED is a local, so the pending read is cancelled on timeout before
-                // the structure goes out of scope.
+                // The OVERLAPPED is a local and the buffer is pinned, so a read still pending on
+                // timeout is cancelled and waited for before either is let go.
                 Win32Kernel32.OVERLAPPED HIDOverlapped = new Win32Kernel32.OVERLAPPED();
                 byte[] inputBuffer = new byte[Capabilities.InputReportByteLength];
                 byte[] returnBuffer = new byte[Capabilities.InputReportByteLength - 1];
@@ -165,7 +165,9 @@ namespace Bratetor.Comms
                 //An application should always use HidP_GetCaps to determine the actual InputReportByteLength value before allocating
                 //the Input report buffer. Use whichever is smaller, the size of the buffer or the value returned by HidP_GetCaps.
                 //ReadFile may return ERROR_INVALID_USER_BUFFER or ERROR_NOT_ENOUGH_MEMORY if the system is short on resources.
-                Win32Kernel32.ReadFile(ReadHandle, ref inputBuffer[0], Capabilities.InputReportByteLength, ref bytesTransferred, ref HIDOverlapped);
+                GCHandle PinnedBuffer = GCHandle.Alloc(inputBuffer, GCHandleType.Pinned);
+                bool ReadPending = !Win32Kernel32.ReadFile(ReadHandle, ref inputBuffer[0], Capabilities.InputReportByteLength, ref bytesTransferred, ref HIDOverlapped)
+                    && Marshal.GetLastWin32Error() == Win32Kernel32.ERROR_IO_PENDING;
 
                 // Waits at most 25 ms, which bounds how long a caller polling in a loop is
                 // blocked.
@@ -174,6 +176,7 @@ namespace Bratetor.Comms
                 switch (returnCode)
                 {
                     case Win32Kernel32.WAIT_OBJECT_0:
+                        PinnedBuffer.Free();
                         if (inputBuffer[0] == ReportID)
                         {
                             /* Strip Report ID off start of buffer again and return it */
@@ -214,6 +217,10 @@ namespace Bratetor.Comms
                         Win32Kernel32.CancelIo(ReadHandle);
                         break;
                 }
+
+                if (ReadPending)
+                    Win32Kernel32.GetOverlappedResult(ReadHandle, ref HIDOverlapped, ref bytesTransferred, true);
+                PinnedBuffer.Free();
             }
 
             return null;
@@ -326,20 +333,20 @@ namespace Bratetor.Comms
                 while (GetDevicePathName(MemberIndex++))
                 {
                     // Go get the device handle and connect to the device.
-                    this.DeviceHandle = GetDeviceHandle();
+                    int Handle = GetDeviceHandle();
 
                     // If true, connection to device successful.
-                    if (DeviceHandle != -1)
+                    if (Handle != -1)
                     {
                         // Initialise and retrieve the specific device attributes.
                         DeviceAttributes = new Win32HID.HIDD_ATTRIBUTES();
 
                         // USB HID device VID and PID values are as defined within the declaration of the class. (PC software may not work with a rebranded HID device).
                         DeviceAttributes.Size = Marshal.SizeOf(DeviceAttributes);
-                        Win32HID.HidD_GetAttributes(this.DeviceHandle, ref this.DeviceAttributes);
+                        Win32HID.HidD_GetAttributes(Handle, ref this.DeviceAttributes);
 
-                        // Handles to matching devices are not closed in this loop and stay held in
-                        // DeviceHandle; only non-matching ones are closed.
+                        // The handle is a local one, so a connected device's DeviceHandle stays as
+                        // it is; every handle is closed before moving on.
                         if ((DeviceAttributes.VendorID == VID) && (DeviceAttributes.ProductID == PID))
                         {
                             if (CID > -1)
@@ -357,7 +364,7 @@ namespace Bratetor.Comms
                                         // Check to see if the last device path name retrieved is the same as the one we are about to open a handle to.
                                         // This is done as some USB controllers bind more than one node number to a USB device. This is a bit of a 
                                         // cheat; but it ensures that only devices that are uniquely connected get returned by this function.
-                                        string SerialNumber = GetSerialNumber();
+                                        string SerialNumber = GetSerialNumber(Handle);
 
                                         // Compares only with the previous entry, so the same
                                         // serial seen on two non-adjacent nodes is kept twice.
@@ -369,7 +376,7 @@ namespace Bratetor.Comms
                                     }
                                     else
                                     {
-                                        Result[SerialNumsRetrieved] = GetSerialNumber();
+                                        Result[SerialNumsRetrieved] = GetSerialNumber(Handle);
                                         SerialNumsRetrieved++;
                                     }
                                 }
@@ -389,7 +396,7 @@ namespace Bratetor.Comms
                                         // Check to see if the last device path name retrieved is the same as the one we are about to open a handle to.
                                         // This is done as some USB controllers bind more than one node number to a USB device. This is a bit of a 
                                         // cheat; but it ensures that only devices that are uniquely connected get returned by this function.
-                                        string SerialNumber = GetSerialNumber();
+                                        string SerialNumber = GetSerialNumber(Handle);
 
                                         if (Result[SerialNumsRetrieved - 1] != SerialNumber)
                                         {
@@ -399,15 +406,17 @@ namespace Bratetor.Comms
                                     }
                                     else
                                     {
-                                        Result[SerialNumsRetrieved] = GetSerialNumber();
+                                        Result[SerialNumsRetrieved] = GetSerialNumber(Handle);
                                         SerialNumsRetrieved++;
                                     }
                                 }
                             }
+
+                            CloseDeviceHandle(Handle);
                         }
                         else
                         {
-                            CloseDeviceHandle(DeviceHandle);
+                            CloseDeviceHandle(Handle);
                         }
                     }
                 }
@@ -424,31 +433,30 @@ namespace Bratetor.Comms
 
         /// <summary>
         /// Counts matching devices and merges adjacent enumeration entries with equal serial
-        /// numbers into one device. Each handle is closed before moving on.
+        /// numbers into one device. Each handle is a local one, closed before moving on.
         /// </summary>
         public int GetNumOfDevices()
         {
             int MemberIndex;
-            // Starting from an empty string means a device whose serial reads back empty is never
-            // counted.
-            string PreviousSerial = "";
+            // Starting from null, a device whose serial reads back empty is counted too.
+            string PreviousSerial = null;
             int NumDevices = 0;
 
             MemberIndex = 0;
             while (GetDevicePathName(MemberIndex++))
             {
                 // Go get the device handle and connect to the device.
-                DeviceHandle = GetDeviceHandle();
+                int Handle = GetDeviceHandle();
 
                 // If true, connection to device successful.
-                if (DeviceHandle != -1)
+                if (Handle != -1)
                 {
                     // Initialise and retrieve the specific device attributes.
                     DeviceAttributes = new Win32HID.HIDD_ATTRIBUTES();
 
                     // USB HID device VID and PID values are as defined within the declaration of the class. (PC software may not work with a rebranded HID device).
                     DeviceAttributes.Size = Marshal.SizeOf(DeviceAttributes);
-                    Win32HID.HidD_GetAttributes(DeviceHandle, ref DeviceAttributes);
+                    Win32HID.HidD_GetAttributes(Handle, ref DeviceAttributes);
 
                     // If the currently connected device matches - proceed
                     if ((DeviceAttributes.VendorID == VID) && (DeviceAttributes.ProductID == PID))
@@ -457,7 +465,7 @@ namespace Bratetor.Comms
                         {
                             if (DeviceInterfaceDetailData.DevicePath.Contains("&col" + CID.ToString("D2")))
                             {
-                                string SerialNumber = GetSerialNumber();
+                                string SerialNumber = GetSerialNumber(Handle);
 
                                 if (SerialNumber != PreviousSerial)
                                 {
@@ -468,7 +476,7 @@ namespace Bratetor.Comms
                         }
                         else
                         {
-                            string SerialNumber = GetSerialNumber();
+                            string SerialNumber = GetSerialNumber(Handle);
 
                             if (SerialNumber != PreviousSerial)
                             {
@@ -478,12 +486,12 @@ namespace Bratetor.Comms
                         }
 
                         // Close device handle.
-                        CloseDeviceHandle(DeviceHandle);
+                        CloseDeviceHandle(Handle);
                     }
                     else
                     {
                         // Close the device handle and wait for a matching device.
-                        CloseDeviceHandle(DeviceHandle);
+                        CloseDeviceHandle(Handle);
                     }
                 }
             }
@@ -493,23 +501,21 @@ namespace Bratetor.Comms
 
 
         /// <summary>
-        /// Reads the device's serial number from the connected device.
+        /// Reads the device's serial number through the given handle.
         /// </summary>
         /// <returns>
-        /// A string containing the serial number as read from the device.
+        /// A string containing the serial number as read from the device, empty when it has none.
         /// </returns>
-        string GetSerialNumber()
+        string GetSerialNumber(int Handle)
         {
             string Serial = "";
 
             // Get the address of the serial number
             IntPtr SerialPtr = Marshal.AllocHGlobal(126);
 
-            // Retrieve the serial number
-            Win32HID.HidD_GetSerialNumberString(DeviceHandle, SerialPtr, 126);
-
-            // Convert the serial number pointer to a string.
-            Serial = Marshal.PtrToStringAuto(SerialPtr);
+            // Retrieve the serial number and convert the serial number pointer to a string.
+            if (Win32HID.HidD_GetSerialNumberString(Handle, SerialPtr, 126))
+                Serial = Marshal.PtrToStringAuto(SerialPtr);
             Marshal.FreeHGlobal(SerialPtr);
 
             return Serial;
@@ -577,6 +583,9 @@ namespace Bratetor.Comms
 
                                 return true;
                             }
+
+                            // Another collection of the device: close its handle.
+                            CloseDeviceHandle(DeviceHandle);
                         }
                         else
                         {
@@ -651,7 +660,7 @@ namespace Bratetor.Comms
                         {
                             // Some devices have multiple USB collections within the same USB device node. This narrows the search
                             // down to a specific collection.
-                            if ((DeviceInterfaceDetailData.DevicePath.Contains("&col" + CID.ToString("D2"))) && (GetSerialNumber() == SerialNumber))
+                            if ((DeviceInterfaceDetailData.DevicePath.Contains("&col" + CID.ToString("D2"))) && (GetSerialNumber(DeviceHandle) == SerialNumber))
                             {
                                 // Now we know the device is connected; retrieve the necessary information.
                                 GetDeviceCapabilities();
@@ -679,7 +688,7 @@ namespace Bratetor.Comms
                                 return true;
                             }
                         }
-                        else if (GetSerialNumber() == SerialNumber)
+                        else if (GetSerialNumber(DeviceHandle) == SerialNumber)
                         {
                             // Now we know the device is connected; retrieve the necessary information.
                             GetDeviceCapabilities();
@@ -706,6 +715,9 @@ namespace Bratetor.Comms
 
                             return true;
                         }
+
+                        // Another collection or serial number: close its handle.
+                        CloseDeviceHandle(DeviceHandle);
                     }
                     else
                     {
@@ -719,8 +731,8 @@ namespace Bratetor.Comms
         }
 
         /// <summary>
-        /// Sets DeviceConnected to false after freeing resources; ReadHandle and EventObject are
-        /// not closed here. Always returns true.
+        /// Sets DeviceConnected to false after freeing resources and closing DeviceHandle,
+        /// ReadHandle and EventObject. Always returns true.
         /// </summary>
         public bool DisconnectDevice()
         {
@@ -728,6 +740,8 @@ namespace Bratetor.Comms
             {
                 CloseDevice();
                 CloseDeviceHandle(DeviceHandle);
+                CloseDeviceHandle(ReadHandle);
+                Win32Kernel32.CloseHandle(EventObject);
                 DeviceConnected = false;
             }
 
@@ -786,13 +800,12 @@ namespace Bratetor.Comms
 
 
         /// <summary>
-        /// Uses a different interface GUID from HidGuid, with raw flags 2 | 16 (DIGCF_PRESENT |
-        /// DIGCF_DEVICEINTERFACE), so index i here need not refer to the same device as in
-        /// GetDevicePathName.
+        /// Enumerates the same HID interface class as GetDevicePathName, with raw flags 2 | 16
+        /// (DIGCF_PRESENT | DIGCF_DEVICEINTERFACE), so index i here is the same interface.
         /// </summary>
         private string GetDevicePath(int MemberIndex)
         {
-            System.Guid HidGuid = new Guid("A5DCBF10-6530-11D2-901F-00C04FB951ED");
+            System.Guid HidGuid = this.HidGuid;
 
             IntPtr DeviceInfoSet;
 

@@ -54,13 +54,14 @@ namespace Bratetor.Comms
         public static void CreateAndStart(Win32HIDDevice Sender, Guid HidGuid)
         {
             // Application.Run blocks, so the form gets its own thread and message loop; the thread
-            // is a foreground thread and keeps the process alive until it exits.
+            // is a background thread, so it does not keep the process alive.
             Thread DeviceChangeNotifierThread = new Thread(() =>
             {
                 Win32USBDeviceChangeNotifier notificationForm = new Win32USBDeviceChangeNotifier(Sender, HidGuid);
                 Application.Run(notificationForm);
             });
             DeviceChangeNotifierThread.Name = "deviceChangeNotifierThread_" + Sender.VID.ToString("X") + "_" + Sender.PID + "_" + Sender.CID;
+            DeviceChangeNotifierThread.IsBackground = true;
             DeviceChangeNotifierThread.Start();
         }
 

@@ -2,13 +2,15 @@
    controller attached; not Windows' code. Built as one library that Mono loads under the four
    names libhid.so, libsetupapi.so, libkernel32.so and libuser32.so, so all four share one state.
    It exports only the functions that Bratetor.Comms' Win32 classes declare, in the forms those
-   declarations give (32-bit handles, 1-byte strings as Mono marshals CharSet.Auto).
+   declarations give (32-bit handles, 1-byte strings as Mono marshals CharSet.Auto), and for the
+   tests: zxy_open_handles, zxy_pending_reads and zxy_registered_window.
 
    Settings, read whenever devices are enumerated; one whose text has changed takes effect:
      ZXY_USB_MODE    application (default) or bootloader: the mode the controller enumerates in
-     ZXY_USB_SERIAL  the serial number string (default 00012345)
+     ZXY_USB_SERIAL  the serial number string (default 00012345); none: the device has no serial string
      ZXY_USB_XY      XY input reports, ';' between reports, hex bytes between spaces
      ZXY_USB_RAW     raw-data input reports, in the same form */
+#include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -25,13 +27,14 @@ typedef struct { uint32_t cbSize; GUID InterfaceClassGuid; uint32_t Flags; uintp
 typedef struct { int Internal, InternalHigh, Offset, OffsetHigh, hEvent; } OVERLAPPED;
 
 static const GUID hid_guid = { 0x4D1E55B2, 0xF16F, 0x11CF, { 0x88, 0xCB, 0x00, 0x11, 0x11, 0x00, 0x00, 0x30 } };
-static const GUID usb_device_guid = { 0xA5DCBF10, 0x6530, 0x11D2, { 0x90, 0x1F, 0x00, 0xC0, 0x4F, 0xB9, 0x51, 0xED } };
 
 #define VID 0x14C8
 #define REPORT_LENGTH 65
 #define HIDP_STATUS_SUCCESS 0x00110000
 #define WAIT_OBJECT_0 0
 #define WAIT_TIMEOUT 0x102
+#define ERROR_OPERATION_ABORTED 995
+#define ERROR_IO_PENDING 997
 
 /* The HID collections the controller shows in each mode. */
 enum kind { XY, PROTOCOL, RAW, BOOTLOADER };
@@ -57,9 +60,10 @@ static struct queue xy_reports, raw_reports;
 static unsigned char reply[REPORT_LENGTH];
 static int reply_length, reply_next_mode;
 
-/* Handles: devices opened with CreateFile, events made by CreateEvent. */
+/* Handles: devices opened with CreateFile, events made by CreateEvent. pending counts a device's
+   overlapped reads that have not completed: they end when waited for, or when the handle closes. */
 enum handle_type { FREE, DEVICE, EVENT };
-struct handle { enum handle_type type; int collection, generation, signalled, manual_reset; };
+struct handle { enum handle_type type; int collection, generation, signalled, manual_reset, pending; };
 #define HANDLE_BASE 0x100
 static struct handle handles[256];
 
@@ -195,10 +199,11 @@ int HidD_GetSerialNumberString(int h, char *buffer, int length)
 {
     pthread_mutex_lock(&lock);
     const struct collection *c = device(h);
-    if (c)
+    int ok = c && strcmp(serial, "none") != 0;
+    if (ok)
         snprintf(buffer, length, "%s", serial);
     pthread_mutex_unlock(&lock);
-    return c != NULL;
+    return ok;
 }
 
 /* A request to the controller: a protocol frame behind report ID 5, or a bootloader write behind
@@ -248,14 +253,9 @@ void *SetupDiGetClassDevs(const GUID *guid, const char *enumerator, int parent, 
     read_settings();
     int count;
     const struct collection *list = collections(&count);
-    for (int i = 0; i < count; i++) {
+    for (int i = 0; i < count; i++)
         if (memcmp(guid, &hid_guid, sizeof *guid) == 0)
             snprintf(set->paths[set->count++], 200, "%s", list[i].path);
-        else if (memcmp(guid, &usb_device_guid, sizeof *guid) == 0)
-            /* the controller's USB device, once for each of its HID collections */
-            snprintf(set->paths[set->count++], 200, "\\\\?\\usb#vid_14c8&pid_%04x&mi_%02d#%s#{a5dcbf10-6530-11d2-901f-00c04fb951ed}",
-                     list[i].pid, i, serial);
-    }
     pthread_mutex_unlock(&lock);
     return set;
 }
@@ -332,7 +332,8 @@ int CreateEvent(void *security, int manual_reset, int initial_state, const char 
 }
 
 /* An overlapped read of an input report: the event is reset, and the next queued report for the
-   collection is delivered at once, signalling the event; with none queued the read stays pending. */
+   collection is delivered at once, signalling the event; with none queued the read stays pending
+   (ERROR_IO_PENDING). */
 int ReadFile(int h, unsigned char *buffer, int length, int *transferred, OVERLAPPED *overlapped)
 {
     pthread_mutex_lock(&lock);
@@ -348,8 +349,11 @@ int ReadFile(int h, unsigned char *buffer, int length, int *transferred, OVERLAP
         *transferred = REPORT_LENGTH;
         if (event)
             event->signalled = 1;
-    }
+    } else if (c)
+        get_handle(h, DEVICE)->pending++;
     pthread_mutex_unlock(&lock);
+    if (c && !delivered)
+        errno = ERROR_IO_PENDING;
     return delivered;
 }
 
@@ -387,12 +391,56 @@ int CancelIo(int h)
     return ok;
 }
 
+/* Waits for a pending read on the device. The stand-in never fills a pending read later, so the
+   read ends as cancelled (ERROR_OPERATION_ABORTED), as one does after CancelIo. */
+int GetOverlappedResult(int h, OVERLAPPED *overlapped, int *transferred, int wait)
+{
+    (void)overlapped; (void)wait;
+    pthread_mutex_lock(&lock);
+    struct handle *d = get_handle(h, DEVICE);
+    if (d && d->pending > 0)
+        d->pending--;
+    *transferred = 0;
+    pthread_mutex_unlock(&lock);
+    errno = ERROR_OPERATION_ABORTED;
+    return 0;
+}
+
+/* ---- for the tests ---- */
+
+int zxy_open_handles(void)
+{
+    int n = 0;
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < 256; i++)
+        n += handles[i].type != FREE;
+    pthread_mutex_unlock(&lock);
+    return n;
+}
+
+int zxy_pending_reads(void)
+{
+    int n = 0;
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < 256; i++)
+        n += handles[i].type == DEVICE ? handles[i].pending : 0;
+    pthread_mutex_unlock(&lock);
+    return n;
+}
+
 /* ---- user32.dll ---- */
 
 /* Registration succeeds; plug messages never come by themselves here (Mono sends no
    WM_DEVICECHANGE), so whoever plays Windows delivers them. */
+static void *registered_window;
+
 void *RegisterDeviceNotification(void *window, void *filter, int flags)
 {
     (void)filter; (void)flags;
+    if (window)
+        registered_window = window;
     return window ? (void *)(uintptr_t)0x1 : NULL;
 }
+
+/* The window that registered last. */
+void *zxy_registered_window(void) { return registered_window; }

@@ -40,6 +40,11 @@ namespace Bratetor.Comms.Tests
             new Form().Dispose();
         }
 
+        /// <summary>The stand-in's open handles, its pending reads and the window that registered last.</summary>
+        [DllImport("hid.dll")] static extern int zxy_open_handles();
+        [DllImport("hid.dll")] static extern int zxy_pending_reads();
+        [DllImport("hid.dll")] static extern IntPtr zxy_registered_window();
+
         static void StartController(string mode)
         {
             Environment.SetEnvironmentVariable("ZXY_USB_MODE", mode);
@@ -116,9 +121,11 @@ namespace Bratetor.Comms.Tests
             Assert.True(raw.TryTake(out byte[] rawReport, 5000));
             Assert.Equal(new byte[] { 0x40, 0x50, 0x60, 0 }, new ArraySegment<byte>(rawReport, 0, 4));
 
-            Assert.True(port.Disconnect());
             port.Dispose();
             Assert.True(port.Comms.Join(5000));
+            // every read that timed out was waited for before its buffers were let go
+            Assert.Equal(0, zxy_pending_reads());
+            Assert.True(port.Disconnect());
         }
 
         [Fact]
@@ -152,14 +159,33 @@ namespace Bratetor.Comms.Tests
             Environment.SetEnvironmentVariable("ZXY_USB_SERIAL", "ZXY-4711");
             try
             {
+                int open = zxy_open_handles();
                 Win32HIDDevice device = new Win32HIDDevice(0x14C8, 5, 4);
                 Assert.Equal(1, device.GetNumOfDevices());
                 Assert.Equal(new[] { "ZXY-4711" }, device.GetSerialNumbers());
                 string[] paths = device.GetDevicePaths();
                 Assert.Equal(3, paths.Length);
-                Assert.DoesNotContain(null, paths);
+                Assert.All(paths, path => Assert.StartsWith(@"\\?\hid#vid_14c8&pid_0005&col0", path));
                 Assert.False(device.ConnectDevice("ZXY-0001"));
+                Assert.False(new Win32HIDDevice(0x14C8, 5).ConnectDevice("ZXY-0001"));
+                Assert.Equal(open, zxy_open_handles());
+
                 Assert.True(device.ConnectDevice("ZXY-4711"));
+                // listing the devices leaves the connection as it was
+                Assert.Equal(1, device.GetNumOfDevices());
+                ProtocolPacketTX ping = new ProtocolPacketTX(MsgCmd.PING);
+                ping.FinalizePacket();
+                Assert.True(device.WriteFeatureReport(ping.RawPacketBuffer, 5));
+                Assert.NotNull(device.ReadFeatureReport(5));
+                Assert.True(device.DisconnectDevice());
+                Assert.True(device.ConnectDevice());
+                Assert.True(device.DisconnectDevice());
+                Assert.Equal(open, zxy_open_handles());
+
+                // a controller without a serial number string has an empty one
+                Environment.SetEnvironmentVariable("ZXY_USB_SERIAL", "none");
+                Assert.Equal(new[] { "" }, device.GetSerialNumbers());
+                Assert.True(device.ConnectDevice(""));
                 Assert.True(device.DisconnectDevice());
             }
             finally
@@ -172,7 +198,12 @@ namespace Bratetor.Comms.Tests
         public void HearsItsOwnDeviceArriveAndLeave()
         {
             StartController("application");
+            IntPtr lastWindow = zxy_registered_window();
             Win32HIDDevice device = new Win32HIDDevice(0x14C8, 5, 4);
+            // the notifier window's thread lets the process exit
+            WaitUntil(() => zxy_registered_window() != lastWindow);
+            Control notifier = Control.FromHandle(zxy_registered_window());
+            Assert.True((bool)notifier.Invoke(new Func<bool>(() => Thread.CurrentThread.IsBackground)));
             int attached = 0, removed = 0;
             device.DeviceAttached += (s, e) => attached++;
             device.DeviceRemoved += (s, e) => removed++;
