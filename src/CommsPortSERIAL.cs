@@ -72,11 +72,14 @@ namespace Bratetor.Comms
                             {
                                 ResponseOK = false;
                                 TransmitLock.WaitOne();
-                                sp.Write(Data, 0, 1);
-                                // Waits up to 1 second for a valid bootloader reply; without one
-                                // the port is marked Disconnected.
-                                TransmitLock.WaitOne(1000);
-                                TransmitLock.Release();
+                                try
+                                {
+                                    sp.Write(Data, 0, 1);
+                                    // Waits up to 1 second for a valid bootloader reply; without one
+                                    // the port is marked Disconnected.
+                                    TransmitLock.WaitOne(1000);
+                                }
+                                finally { TransmitLock.Release(); }
                                 rv = ResponseOK;
                             }
                             if (rv == true)
@@ -97,12 +100,15 @@ namespace Bratetor.Comms
                                 {
                                     ResponseOK = false;
                                     TransmitLock.WaitOne();
-                                    sp.Write(Data, 0, 1);
-                                    TransmitLock.WaitOne(1000);
-                                    // Gives the controller a second to start its application
-                                    // before the ping below is sent.
-                                    Thread.Sleep(1000);
-                                    TransmitLock.Release();
+                                    try
+                                    {
+                                        sp.Write(Data, 0, 1);
+                                        TransmitLock.WaitOne(1000);
+                                        // Gives the controller a second to start its application
+                                        // before the ping below is sent.
+                                        Thread.Sleep(1000);
+                                    }
+                                    finally { TransmitLock.Release(); }
                                     CurrentMode = CommsPortMode.Application;
                                     rv = ResponseOK;
                                 }

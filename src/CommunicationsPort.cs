@@ -427,14 +427,17 @@ namespace Bratetor.Comms
                         {
                             // The first WaitOne takes the semaphore; the second blocks until the
                             // reply handler releases it or 2 seconds pass, and the final Release
-                            // restores the count for the next sender.
+                            // restores the count for the next sender, also when the write throws.
                             TransmitLock.WaitOne();
                             ResponseOK = false;
-                            // rv reflects only whether the bytes were written, not whether a reply
-                            // or ACK arrived.
-                            rv = SendProtocolPacketWorker(Packet);
-                            TransmitLock.WaitOne(2000);
-                            TransmitLock.Release();
+                            try
+                            {
+                                // rv reflects only whether the bytes were written, not whether a
+                                // reply or ACK arrived.
+                                rv = SendProtocolPacketWorker(Packet);
+                                TransmitLock.WaitOne(2000);
+                            }
+                            finally { TransmitLock.Release(); }
                         }
                     }
                 }
@@ -454,9 +457,12 @@ namespace Bratetor.Comms
             {
                 TransmitLock.WaitOne();
                 ResponseOK = false;
-                SendBootloaderPacketWorker(Data);
-                TransmitLock.WaitOne(5000);
-                TransmitLock.Release();
+                try
+                {
+                    SendBootloaderPacketWorker(Data);
+                    TransmitLock.WaitOne(5000);
+                }
+                finally { TransmitLock.Release(); }
                 rv = ResponseOK;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -15,6 +16,7 @@ namespace Bratetor.Comms.Tests
         {
             public readonly List<ProtocolPacketRX> Packets = new List<ProtocolPacketRX>();
             public readonly List<byte[]> RawPackets = new List<byte[]>();
+            public bool WriteFails;
 
             public FeedPort()
             {
@@ -26,8 +28,9 @@ namespace Bratetor.Comms.Tests
             public override bool Disconnect() { return true; }
             public override bool SetCurrentMode(CommsPortMode Mode) { return true; }
             protected override void CommsThread() { }
-            protected override bool SendProtocolPacketWorker(ProtocolPacketTX Packet) { return true; }
-            protected override bool SendBootloaderPacketWorker(byte[] Buffer) { return true; }
+            protected override bool SendProtocolPacketWorker(ProtocolPacketTX Packet) { return Write(); }
+            protected override bool SendBootloaderPacketWorker(byte[] Buffer) { return Write(); }
+            bool Write() { if (WriteFails) throw new IOException("the device is gone"); return true; }
 
             public void Receive(params byte[] data) { ExtractProtocolData(data); }
             public void ReceiveBootloader(params byte[] data) { ExtractBootloaderData(data); }
@@ -174,6 +177,21 @@ namespace Bratetor.Comms.Tests
             bad.FinalizePacketWithBadCRC();
             Func<ProtocolPacketTX, int> crc = p => BitConverter.ToUInt16(p.RawPacketBuffer, p.frameLength - 3);
             Assert.Equal(crc(good) + 1, crc(bad));
+        }
+
+        [Fact]
+        public void AWriteThatFailsLeavesTheTransmitSemaphoreFree()
+        {
+            ProtocolPacketTX ping = new ProtocolPacketTX(MsgCmd.PING);
+            ping.FinalizePacket();
+            FeedPort protocol = new FeedPort { WriteFails = true };
+            FeedPort bootloader = new FeedPort { WriteFails = true };
+
+            Assert.Throws<IOException>(() => protocol.SendProtocolPacket(ping));
+            Assert.Throws<IOException>(() => bootloader.SendBootloaderPacket(new byte[] { 0x04 }));
+
+            Assert.True(protocol.SenderWoken);
+            Assert.True(bootloader.SenderWoken);
         }
     }
 

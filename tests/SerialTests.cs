@@ -45,7 +45,9 @@ namespace Bratetor.Comms.Tests
             controller = Process.Start(start);
             controller.OutputDataReceived += (s, e) => { if (e.Data != null) controllerOutput.Add(e.Data); };
             controller.BeginOutputReadLine();
-            Assert.True(controllerOutput.TryTake(out string line, 5000) && line.StartsWith("listening"));
+            string line;
+            do Assert.True(controllerOutput.TryTake(out line, 5000));
+            while (!line.StartsWith("listening"));
         }
 
         void ExpectController(string line)
@@ -139,6 +141,28 @@ namespace Bratetor.Comms.Tests
             Assert.True(port.SetCurrentMode(CommsPortMode.Application));
             ExpectController("mode application");
             Assert.Equal(CommsPortMode.Application, port.CurrentMode);
+            port.Disconnect();
+            port.Dispose();
+        }
+
+        [Fact]
+        public void AControllerUnpluggedWhileLeavingTheBootloaderCanBeConnectedAgain()
+        {
+            StartController("--bootloader");
+            SerialPortUnderTest port = OpenPort();
+            Assert.Equal(CommsPortMode.Bootloader, port.Connect());
+            controller.Kill();
+            controller.WaitForExit();
+
+            // Mono's port times out writing to a line whose other end is gone
+            Assert.Throws<TimeoutException>(() => port.SetCurrentMode(CommsPortMode.Application));
+            port.Disconnect();
+            StartController("--bootloader");
+            CommsPortMode mode = CommsPortMode.Disconnected;
+            Thread connect = new Thread(() => mode = port.Connect()) { IsBackground = true };
+            connect.Start();
+            Assert.True(connect.Join(10000), "Connect is still waiting for the transmit semaphore");
+            Assert.Equal(CommsPortMode.Bootloader, mode);
             port.Disconnect();
             port.Dispose();
         }
