@@ -430,17 +430,24 @@ int zxy_pending_reads(void)
 
 /* ---- user32.dll ---- */
 
+static void *registered_window;         /* the window that registered last */
+
 /* Registration succeeds; plug messages never come by themselves here (Mono sends no
    WM_DEVICECHANGE), so whoever plays Windows delivers them. */
-static void *registered_window;
-
 void *RegisterDeviceNotification(void *window, void *filter, int flags)
 {
     (void)filter; (void)flags;
+    pthread_mutex_lock(&lock);
     if (window)
         registered_window = window;
+    pthread_mutex_unlock(&lock);
     return window ? (void *)(uintptr_t)0x1 : NULL;
 }
 
-/* The window that registered last. */
-void *zxy_registered_window(void) { return registered_window; }
+void *zxy_registered_window(void)
+{
+    pthread_mutex_lock(&lock);
+    void *window = registered_window;
+    pthread_mutex_unlock(&lock);
+    return window;
+}
