@@ -84,8 +84,8 @@ namespace Bratetor.Comms
         /// </summary>
         protected const short SIZE_LOCAL_PACKET_BUFFER = 2048;
 
-        const byte CHAR_STX = (byte)2;      // protocol stx
-        const byte CHAR_ETX = (byte)3;      // protocol etx
+        const byte CHAR_STX = 2;      // protocol stx
+        const byte CHAR_ETX = 3;      // protocol etx
 
         #endregion
 
@@ -506,9 +506,9 @@ namespace Bratetor.Comms
 
                     for (byte i = 0; i < 8; i++)
                     {
-                        if ((crc & (ushort)(0x8000)) != 0)
+                        if ((crc & 0x8000) != 0)
                         {
-                            crc = (ushort) ((crc << 1) ^ (ushort)(0x1021)); // biggest bit is set, shift and xor with the poly value
+                            crc = (ushort)((crc << 1) ^ 0x1021); // biggest bit is set, shift and xor with the poly value
                         }
                         else
                         {

@@ -73,16 +73,13 @@ namespace Bratetor.Comms
         public Single GetFloat()
         {
             Byte[] Data = new byte[4];
-            Single SingleVal;
 
             for (int i = 0; i < Data.Length; i++)
             {
                 Data[i] = GetByte();
             }
 
-            SingleVal = BitConverter.ToSingle(Data, 0);
-
-            return SingleVal;
+            return BitConverter.ToSingle(Data, 0);
         }
     }
 }

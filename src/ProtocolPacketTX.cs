@@ -85,11 +85,11 @@ namespace Bratetor.Comms
 
             for (byte i = 1; i < Size; i++)   //we assume 2 CRC bytes at end of frame
             {
-                wCRC ^= (ushort)(((int)buffer[i] << 8));    //Place byte on upper half of CRC
+                wCRC ^= (ushort)(buffer[i] << 8);    //Place byte on upper half of CRC
                 for (byte j = 0; j < 8; j++)
                 {
-                    if ((wCRC & ((UInt16)0x8000)) > 0)
-                        wCRC = (ushort)((wCRC << 1) ^ ((UInt16)0x1021));
+                    if ((wCRC & 0x8000) > 0)
+                        wCRC = (ushort)((wCRC << 1) ^ 0x1021);
                     else
                         wCRC <<= 1;
                 }
@@ -152,8 +152,7 @@ namespace Bratetor.Comms
 
         public void AddFloat(float fData)
         {
-            byte[] temp = new byte[4];
-            temp = BitConverter.GetBytes(fData);
+            byte[] temp = BitConverter.GetBytes(fData);
 
             for (int i = 0; i < temp.Length; i++)
             {
