@@ -34,7 +34,7 @@ namespace Bratetor.Comms
             // AddByte adds 1, so it ends up equal to the number of bytes from index 1 up to the
             // last data byte.
             AddByte(2);                   //  Set length. Counter incremented by one for proprietary use of CRC. Don't decrement.
-            AddByte(0x66);                // Message sent from host to Bratetor device.
+            AddByte((byte)PacketType.MasterRequest); // Message sent from host to Bratetor device.
             AddByte((byte)command);       // Set command
         }
 
