@@ -242,9 +242,7 @@ namespace Bratetor.Comms
                 buffer[0] = ReportID;
                 Buffer.BlockCopy(ReportData, 0, buffer, 1, Capabilities.FeatureReportByteLength - 1);
 
-                bool result;
-                result = Win32HID.HidD_SetFeature(DeviceHandle, ref buffer[0], Capabilities.FeatureReportByteLength);
-                return result;
+                return Win32HID.HidD_SetFeature(DeviceHandle, ref buffer[0], Capabilities.FeatureReportByteLength);
             }
 
             return false;
@@ -579,7 +577,7 @@ namespace Bratetor.Comms
                                 // Set the read and write file handles
                                 // Premise:  Open a read and write handle to the device. For read handle specify no buffering and overlapped I/O by
                                 // setting the dwShareMode property to include both FILE_SHARE_READ & FILE_SHARE_WRITE 
-                                this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, (uint)Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
+                                this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
 
                                 return true;
                             }
@@ -610,7 +608,7 @@ namespace Bratetor.Comms
                             // Set the read and write file handles
                             // Premise:  Open a read and write handle to the device. For read handle specify no buffering and overlapped I/O by
                             // setting the dwShareMode property to include both FILE_SHARE_READ & FILE_SHARE_WRITE 
-                            this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, (uint)Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
+                            this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
 
                             return true;
                         }
@@ -683,7 +681,7 @@ namespace Bratetor.Comms
                                 // Set the read and write file handles
                                 // Premise:  Open a read and write handle to the device. For read handle specify no buffering and overlapped I/O by
                                 // setting the dwShareMode property to include both FILE_SHARE_READ & FILE_SHARE_WRITE 
-                                this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, (uint)Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
+                                this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
 
                                 return true;
                             }
@@ -711,7 +709,7 @@ namespace Bratetor.Comms
                             // Set the read and write file handles
                             // Premise:  Open a read and write handle to the device. For read handle specify no buffering and overlapped I/O by
                             // setting the dwShareMode property to include both FILE_SHARE_READ & FILE_SHARE_WRITE 
-                            this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, (uint)Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
+                            this.ReadHandle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, Win32Kernel32.FILE_FLAG_OVERLAPPED, 0);
 
                             return true;
                         }
@@ -800,20 +798,18 @@ namespace Bratetor.Comms
 
 
         /// <summary>
-        /// Enumerates the same HID interface class as GetDevicePathName, with raw flags 2 | 16
-        /// (DIGCF_PRESENT | DIGCF_DEVICEINTERFACE), so index i here is the same interface.
+        /// Enumerates the same HID interface class as GetDevicePathName, with the same flags, so
+        /// index i here is the same interface.
         /// </summary>
         private string GetDevicePath(int MemberIndex)
         {
-            System.Guid HidGuid = this.HidGuid;
-
             IntPtr DeviceInfoSet;
 
             Win32SetupAPI.SP_DEVICE_INTERFACE_DATA MyDeviceInterfaceData = new Win32SetupAPI.SP_DEVICE_INTERFACE_DATA();
             int RequiredSize;
 
             // Get the information set for all available HID classes (DIGCF_DEVICEINTERFACE) and currently active (DIGCF_PRESENT) devices. Return a handle to the device information set for use in subsequent SetupDi functions.
-            DeviceInfoSet = Win32SetupAPI.SetupDiGetClassDevs(ref HidGuid, null, 0, 2 | 16);
+            DeviceInfoSet = Win32SetupAPI.SetupDiGetClassDevs(ref HidGuid, null, 0, Win32SetupAPI.DIGCF_PRESENT | Win32SetupAPI.DIGCF_DEVICEINTERFACE);
 
             MyDeviceInterfaceData.cbSize = (uint)Marshal.SizeOf(MyDeviceInterfaceData);
 
@@ -886,7 +882,7 @@ namespace Bratetor.Comms
 
             // ActualTouch open device for read and write operations, so share mode is FILE_SHARE_READ | FILE_SHARE_WRITE. No resistance to enable form to take 
             // control of device as required. Return a handle to the device.
-            Handle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, (uint)Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, 0, 0);
+            Handle = Win32Kernel32.CreateFile(DeviceInterfaceDetailData.DevicePath, Win32Kernel32.GENERIC_READ | Win32Kernel32.GENERIC_WRITE, Win32Kernel32.FILE_SHARE_READ | Win32Kernel32.FILE_SHARE_WRITE, ref SecurityAttributes, Win32Kernel32.OPEN_EXISTING, 0, 0);
 
             /* Overlapped not used, to get around problem where HID write operations are queued, and subsequent writes fail because report buffer is full. Causes large lags when failed requests are processed after closing.
              * Block write when time-out occurs probably not desireable */
@@ -927,7 +923,7 @@ namespace Bratetor.Comms
                 // dbch_size includes the fixed header; (size - 32) / 2 turns the remaining bytes
                 // into UTF-16 characters, and 7 more are added. For example, size 132 gives 50 + 7
                 // = 57.
-                stringSize = Convert.ToInt32((System.Convert.ToInt32(Hdr.dbch_size) - 32) / 2 + 7);
+                stringSize = (Hdr.dbch_size - 32) / 2 + 7;
                 DevBroadcastDevice.dbcc_name = new Char[stringSize];
                 
                 Marshal.PtrToStructure(m.LParam, DevBroadcastDevice);
@@ -969,9 +965,8 @@ namespace Bratetor.Comms
         /// </summary>
         internal void OnDeviceChange(Message m)
         {
-            IntPtr x = m.WParam;
             // 0x8000 = DBT_DEVICEARRIVAL (system detected a new device)
-            if (x.ToInt32() == 0x8000)
+            if (m.WParam.ToInt32() == 0x8000)
             {
                 if (MatchesConnectedDevice(ref m) == true)
                 {
